@@ -3,7 +3,6 @@ using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Security;
-using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.UI;
 using com.sybeno.cli.comconcert;
@@ -100,13 +99,13 @@ namespace Resto.Front.Api.GlobalPayPlugin
                 COMConcertLibrary.ConcertErrMsg retStart = COMConcertLibrary.ConcertStart_((uint)Resto.Front.Api.GlobalPayPlugin.Properties.Settings.Default.ComPort, 9600, 7, 2, 0, 1);
                 switch (retStart)
                 {
-                    case COMConcertLibrary.ConcertErrMsg.ConcertNoError:
+                    case COMConcertLibrary.ConcertErrMsg.None:
                         PluginContext.Log.Info("Open COM OK");
                         break;
-                    case COMConcertLibrary.ConcertErrMsg.ConcertENotOpened:
+                    case COMConcertLibrary.ConcertErrMsg.CannotOpenPort:
                         PluginContext.Log.Info(Properties.Resources.CannotOpenPort);
                         throw new PaymentActionFailedException(Properties.Resources.CannotOpenPort);
-                    case COMConcertLibrary.ConcertErrMsg.ConcertEParameter:
+                    case COMConcertLibrary.ConcertErrMsg.WrongParameter:
                         PluginContext.Log.Info(Properties.Resources.WrongParameter);
                         throw new PaymentActionFailedException(Properties.Resources.WrongParameter);
                     default:
@@ -152,25 +151,25 @@ namespace Resto.Front.Api.GlobalPayPlugin
 
                 switch (retTransaction1)
                 {
-                    case COMConcertLibrary.ConcertErrMsg.ConcertNoError:
+                    case COMConcertLibrary.ConcertErrMsg.None:
                         PluginContext.Log.Info(Properties.Resources.None);
                         break;
-                    case COMConcertLibrary.ConcertErrMsg.ConcertERROR01:
+                    case COMConcertLibrary.ConcertErrMsg.PortNotOpen:
                         PluginContext.Log.Info(Properties.Resources.PortNotOpen);
                         throw new PaymentActionFailedException(Properties.Resources.PortNotOpen);
-                    case COMConcertLibrary.ConcertErrMsg.ConcertERROR02:
+                    case COMConcertLibrary.ConcertErrMsg.CorruptedData:
                         PluginContext.Log.Info(Properties.Resources.CorruptedData);
                         throw new PaymentActionFailedException(Properties.Resources.CorruptedData);
-                    case COMConcertLibrary.ConcertErrMsg.ConcertERROR03:
+                    case COMConcertLibrary.ConcertErrMsg.SendFailed:
                         PluginContext.Log.Info(Properties.Resources.SendFailed);
                         throw new PaymentActionFailedException(Properties.Resources.SendFailed);
-                    case COMConcertLibrary.ConcertErrMsg.ConcertERROR04:
+                    case COMConcertLibrary.ConcertErrMsg.SendAborted:
                         PluginContext.Log.Info(Properties.Resources.SendAborted);
                         throw new PaymentActionFailedException(Properties.Resources.SendAborted);
-                    case COMConcertLibrary.ConcertErrMsg.ConcertERROR05:
+                    case COMConcertLibrary.ConcertErrMsg.ReceiveFailed:
                         PluginContext.Log.Info(Properties.Resources.ReceiveFailed);
                         throw new PaymentActionFailedException(Properties.Resources.ReceiveFailed);
-                    case COMConcertLibrary.ConcertErrMsg.ConcertERROR06:
+                    case COMConcertLibrary.ConcertErrMsg.TimeoutError:
                         PluginContext.Log.Info(Properties.Resources.TimeoutError);
                         throw new PaymentActionFailedException(Properties.Resources.TimeoutError);
                     default:
@@ -205,25 +204,25 @@ namespace Resto.Front.Api.GlobalPayPlugin
                 PrintReciept(printer, dataReceive);
                 switch (retTransaction)
                 {
-                    case COMConcertLibrary.ConcertErrMsg.ConcertNoError:
+                    case COMConcertLibrary.ConcertErrMsg.None:
                         PluginContext.Log.Info(Properties.Resources.None);
                         break;
-                    case COMConcertLibrary.ConcertErrMsg.ConcertERROR01:
+                    case COMConcertLibrary.ConcertErrMsg.PortNotOpen:
                         PluginContext.Log.Info(Properties.Resources.PortNotOpen);
                         throw new PaymentActionFailedException(Properties.Resources.PortNotOpen);
-                    case COMConcertLibrary.ConcertErrMsg.ConcertERROR02:
+                    case COMConcertLibrary.ConcertErrMsg.CorruptedData:
                         PluginContext.Log.Info(Properties.Resources.CorruptedData);
                         throw new PaymentActionFailedException(Properties.Resources.CorruptedData);
-                    case COMConcertLibrary.ConcertErrMsg.ConcertERROR03:
+                    case COMConcertLibrary.ConcertErrMsg.SendFailed:
                         PluginContext.Log.Info(Properties.Resources.SendFailed);
                         throw new PaymentActionFailedException(Properties.Resources.SendFailed);
-                    case COMConcertLibrary.ConcertErrMsg.ConcertERROR04:
+                    case COMConcertLibrary.ConcertErrMsg.SendAborted:
                         PluginContext.Log.Info(Properties.Resources.SendAborted);
                         throw new PaymentActionFailedException(Properties.Resources.SendAborted);
-                    case COMConcertLibrary.ConcertErrMsg.ConcertERROR05:
+                    case COMConcertLibrary.ConcertErrMsg.ReceiveFailed:
                         PluginContext.Log.Info(Properties.Resources.ReceiveFailed);
                         throw new PaymentActionFailedException(Properties.Resources.ReceiveFailed);
-                    case COMConcertLibrary.ConcertErrMsg.ConcertERROR06:
+                    case COMConcertLibrary.ConcertErrMsg.TimeoutError:
                         PluginContext.Log.Info(Properties.Resources.TimeoutError);
                         throw new PaymentActionFailedException(Properties.Resources.TimeoutError);
                     default:
@@ -234,7 +233,7 @@ namespace Resto.Front.Api.GlobalPayPlugin
                 // The port is closed only on the success path. A throw above skips ConcertStop_
                 // and goes straight to the catch.
                 COMConcertLibrary.ConcertErrMsg retStop = COMConcertLibrary.ConcertStop_();
-                if (retStop == COMConcertLibrary.ConcertErrMsg.ConcertNoError)
+                if (retStop == COMConcertLibrary.ConcertErrMsg.None)
                 {
                     PluginContext.Log.Info("Close COM OK");
                 }
@@ -437,13 +436,13 @@ namespace Resto.Front.Api.GlobalPayPlugin
                 COMConcertLibrary.ConcertErrMsg retStart = COMConcertLibrary.ConcertStart_((uint)Resto.Front.Api.GlobalPayPlugin.Properties.Settings.Default.ComPort, 9600, 7, 2, 0, 1);
                 switch (retStart)
                 {
-                    case COMConcertLibrary.ConcertErrMsg.ConcertNoError:
+                    case COMConcertLibrary.ConcertErrMsg.None:
                         PluginContext.Log.Info("Open COM OK");
                         break;
-                    case COMConcertLibrary.ConcertErrMsg.ConcertENotOpened:
+                    case COMConcertLibrary.ConcertErrMsg.CannotOpenPort:
                         PluginContext.Log.Info(Properties.Resources.CannotOpenPort);
                         throw new PaymentActionFailedException(Properties.Resources.CannotOpenPort);
-                    case COMConcertLibrary.ConcertErrMsg.ConcertEParameter:
+                    case COMConcertLibrary.ConcertErrMsg.WrongParameter:
                         PluginContext.Log.Info(Properties.Resources.WrongParameter);
                         throw new PaymentActionFailedException(Properties.Resources.WrongParameter);
                     default:
@@ -500,25 +499,25 @@ namespace Resto.Front.Api.GlobalPayPlugin
                 COMConcertLibrary.ConcertErrMsg retTransaction1 = COMConcertLibrary.ConcertTransaction_(ref dataSend, ref dataReceive, timeout);
                 switch (retTransaction1)
                 {
-                    case COMConcertLibrary.ConcertErrMsg.ConcertNoError:
+                    case COMConcertLibrary.ConcertErrMsg.None:
                         PluginContext.Log.Info(Properties.Resources.None);
                         break;
-                    case COMConcertLibrary.ConcertErrMsg.ConcertERROR01:
+                    case COMConcertLibrary.ConcertErrMsg.PortNotOpen:
                         PluginContext.Log.Info(Properties.Resources.PortNotOpen);
                         throw new PaymentActionFailedException(Properties.Resources.PortNotOpen);
-                    case COMConcertLibrary.ConcertErrMsg.ConcertERROR02:
+                    case COMConcertLibrary.ConcertErrMsg.CorruptedData:
                         PluginContext.Log.Info(Properties.Resources.CorruptedData);
                         throw new PaymentActionFailedException(Properties.Resources.CorruptedData);
-                    case COMConcertLibrary.ConcertErrMsg.ConcertERROR03:
+                    case COMConcertLibrary.ConcertErrMsg.SendFailed:
                         PluginContext.Log.Info(Properties.Resources.SendFailed);
                         throw new PaymentActionFailedException(Properties.Resources.SendFailed);
-                    case COMConcertLibrary.ConcertErrMsg.ConcertERROR04:
+                    case COMConcertLibrary.ConcertErrMsg.SendAborted:
                         PluginContext.Log.Info(Properties.Resources.SendAborted);
                         throw new PaymentActionFailedException(Properties.Resources.SendAborted);
-                    case COMConcertLibrary.ConcertErrMsg.ConcertERROR05:
+                    case COMConcertLibrary.ConcertErrMsg.ReceiveFailed:
                         PluginContext.Log.Info(Properties.Resources.ReceiveFailed);
                         throw new PaymentActionFailedException(Properties.Resources.ReceiveFailed);
-                    case COMConcertLibrary.ConcertErrMsg.ConcertERROR06:
+                    case COMConcertLibrary.ConcertErrMsg.TimeoutError:
                         PluginContext.Log.Info(Properties.Resources.TimeoutError);
                         throw new PaymentActionFailedException(Properties.Resources.TimeoutError);
                     default:
@@ -530,9 +529,9 @@ namespace Resto.Front.Api.GlobalPayPlugin
                 PluginContext.Log.Info("CURRENCY "+ dataReceive.getCurrency().ToString());
                 COMConcertLibrary.ConcertTxnStatus retTXNStatus = dataReceive.getTransactionStatus();
                 // A transport success can still carry a declined or unfinished transaction. Any
-                // status other than RequestAccepted prints the error cheque and throws, so no slip
+                // status other than TxnSuccessful prints the error cheque and throws, so no slip
                 // is requested.
-                if (retTXNStatus != COMConcertLibrary.ConcertTxnStatus.RequestAccepted)
+                if (retTXNStatus != COMConcertLibrary.ConcertTxnStatus.TxnSuccessful)
                 {
                     XElement doc = new XElement("doc");
                     // Each non-blank line of the ErrorCheque setting is printed with {order},
@@ -547,11 +546,11 @@ namespace Resto.Front.Api.GlobalPayPlugin
                     }
                     var receiptCopy1 = new ReceiptSlip {Doc = doc};
                     printer.Print(receiptCopy1);
-                    if (retTXNStatus == COMConcertLibrary.ConcertTxnStatus.RequestDeclined)
+                    if (retTXNStatus == COMConcertLibrary.ConcertTxnStatus.TxnFailed)
                     {
                         throw new PaymentActionFailedException("Transaction failed");
                     }
-                    else  if (retTXNStatus == COMConcertLibrary.ConcertTxnStatus.RequestNotAccepted)
+                    else  if (retTXNStatus == COMConcertLibrary.ConcertTxnStatus.TxnCancelled)
                     {
                         throw new PaymentActionFailedException("Transaction cancelled");
                     }
@@ -563,7 +562,7 @@ namespace Resto.Front.Api.GlobalPayPlugin
                     }
                 }
                 // This check always passes, because every other status has already thrown above.
-                if (retTXNStatus == COMConcertLibrary.ConcertTxnStatus.RequestAccepted)
+                if (retTXNStatus == COMConcertLibrary.ConcertTxnStatus.TxnSuccessful)
                 {
                     PluginContext.Log.Info("Transaction Status - succesful");
                 }
@@ -585,7 +584,7 @@ namespace Resto.Front.Api.GlobalPayPlugin
                 // data.
                 context.SetCustomData(authdata);
                 
-                if (COMConcertLibrary.ConcertStop_() == COMConcertLibrary.ConcertErrMsg.ConcertNoError)
+                if (COMConcertLibrary.ConcertStop_() == COMConcertLibrary.ConcertErrMsg.None)
                 {
                     PluginContext.Log.Info("Close COM OK");
                 }
@@ -631,25 +630,25 @@ namespace Resto.Front.Api.GlobalPayPlugin
             // Processing end
             switch (retTransaction)
             {
-                case COMConcertLibrary.ConcertErrMsg.ConcertNoError:
+                case COMConcertLibrary.ConcertErrMsg.None:
                     PluginContext.Log.Info(Properties.Resources.None);
                     break;
-                case COMConcertLibrary.ConcertErrMsg.ConcertERROR01:
+                case COMConcertLibrary.ConcertErrMsg.PortNotOpen:
                     PluginContext.Log.Info(Properties.Resources.PortNotOpen);
                     throw new PaymentActionFailedException(Properties.Resources.PortNotOpen);
-                case COMConcertLibrary.ConcertErrMsg.ConcertERROR02:
+                case COMConcertLibrary.ConcertErrMsg.CorruptedData:
                     PluginContext.Log.Info(Properties.Resources.CorruptedData);
                     throw new PaymentActionFailedException(Properties.Resources.CorruptedData);
-                case COMConcertLibrary.ConcertErrMsg.ConcertERROR03:
+                case COMConcertLibrary.ConcertErrMsg.SendFailed:
                     PluginContext.Log.Info(Properties.Resources.SendFailed);
                     throw new PaymentActionFailedException(Properties.Resources.SendFailed);
-                case COMConcertLibrary.ConcertErrMsg.ConcertERROR04:
+                case COMConcertLibrary.ConcertErrMsg.SendAborted:
                     PluginContext.Log.Info(Properties.Resources.SendAborted); 
                     throw new PaymentActionFailedException(Properties.Resources.SendAborted);
-                case COMConcertLibrary.ConcertErrMsg.ConcertERROR05:
+                case COMConcertLibrary.ConcertErrMsg.ReceiveFailed:
                     PluginContext.Log.Info(Properties.Resources.ReceiveFailed); 
                     throw new PaymentActionFailedException(Properties.Resources.ReceiveFailed);
-                case COMConcertLibrary.ConcertErrMsg.ConcertERROR06:
+                case COMConcertLibrary.ConcertErrMsg.TimeoutError:
                     PluginContext.Log.Info(Properties.Resources.TimeoutError); 
                     throw new PaymentActionFailedException(Properties.Resources.TimeoutError);
                 default:

@@ -109,19 +109,19 @@ namespace Resto.Front.Api.GlobalPayPlugin
             try
             {
                 UInt32 timeout = (UInt32)Settings.Default.Timeout * 1000;
-                // Any result below other than CONCERT_OK throws, so nothing later runs without an
+                // Any result below other than None throws, so nothing later runs without an
                 // open port.
                 LoadLibrary("ComConcert.dll");
-                COMConcertLibrary.ConcertErrMsg ret = ConcertStart_((UInt32)Properties.Settings.Default.ComPort, 9600, 7, 2, (UInt32)Parity.NONE, (UInt32)StopBits.STOPBITS_10);
+                COMConcertLibrary.ConcertErrMsg ret = ConcertStart_((UInt32)Properties.Settings.Default.ComPort, 9600, 7, 2, SERIAL_PARITY_NONE, SERIAL_STOPBITS_1);
                 switch (ret)
                 {
-                    case ConcertErrMsg.CONCERT_OK:
+                    case ConcertErrMsg.None:
                         PluginContext.Log.Info("Open COM OK");
                         break;
-                    case ConcertErrMsg.CLS_OPEN_PORT_ERR:          //System error
+                    case ConcertErrMsg.CannotOpenPort:          //System error
                         PluginContext.Log.Info(Resources.CannotOpenPort);
                         throw new PaymentActionFailedException(Resources.CannotOpenPort);
-                    case ConcertErrMsg.CLS_INVALID_PARAMETER_ERR:  //wrong parameters
+                    case ConcertErrMsg.WrongParameter:  //wrong parameters
                         PluginContext.Log.Info(Resources.WrongParameter);
                         throw new PaymentActionFailedException(Resources.WrongParameter);
                     default:                                       //unknown error
@@ -161,25 +161,25 @@ namespace Resto.Front.Api.GlobalPayPlugin
 
                 switch (ret)
                 {
-                    case ConcertErrMsg.CONCERT_OK:
+                    case ConcertErrMsg.None:
                         PluginContext.Log.Info(Resources.None);
                         break;
-                    case ConcertErrMsg.ERR_PORT_NOT_OPEN:
+                    case ConcertErrMsg.PortNotOpen:
                         PluginContext.Log.Info(Resources.PortNotOpen);
                         throw new PaymentActionFailedException(Resources.PortNotOpen);
-                    case ConcertErrMsg.ERR_CORRUPT_DATA:
+                    case ConcertErrMsg.CorruptedData:
                         PluginContext.Log.Info(Resources.CorruptedData);
                         throw new PaymentActionFailedException(Resources.CorruptedData);
-                    case ConcertErrMsg.ERR_SEND_FAILED:
+                    case ConcertErrMsg.SendFailed:
                         PluginContext.Log.Info(Resources.SendFailed);
                         throw new PaymentActionFailedException(Resources.SendFailed);
-                    case ConcertErrMsg.ERR_SEND_ABORTED:
+                    case ConcertErrMsg.SendAborted:
                         PluginContext.Log.Info(Resources.SendAborted);
                         throw new PaymentActionFailedException(Resources.SendAborted);
-                    case ConcertErrMsg.ERR_RECEIVE_FAILED:
+                    case ConcertErrMsg.ReceiveFailed:
                         PluginContext.Log.Info(Resources.ReceiveFailed);
                         throw new PaymentActionFailedException(Resources.ReceiveFailed);
-                    case ConcertErrMsg.ERR_TIMEOUT:
+                    case ConcertErrMsg.TimeoutError:
                         PluginContext.Log.Info(Resources.TimeoutError);
                         throw new PaymentActionFailedException(Resources.TimeoutError);
                     default:
@@ -197,25 +197,25 @@ namespace Resto.Front.Api.GlobalPayPlugin
 
                 switch (ret)
                 {
-                    case ConcertErrMsg.CONCERT_OK:
+                    case ConcertErrMsg.None:
                         PluginContext.Log.Info(Resources.None);
                         break;
-                    case ConcertErrMsg.ERR_PORT_NOT_OPEN:
+                    case ConcertErrMsg.PortNotOpen:
                         PluginContext.Log.Info(Resources.PortNotOpen);
                         throw new PaymentActionFailedException(Resources.PortNotOpen);
-                    case ConcertErrMsg.ERR_CORRUPT_DATA:
+                    case ConcertErrMsg.CorruptedData:
                         PluginContext.Log.Info(Resources.CorruptedData);
                         throw new PaymentActionFailedException(Resources.CorruptedData);
-                    case ConcertErrMsg.ERR_SEND_FAILED:
+                    case ConcertErrMsg.SendFailed:
                         PluginContext.Log.Info(Resources.SendFailed);
                         throw new PaymentActionFailedException(Resources.SendFailed);
-                    case ConcertErrMsg.ERR_SEND_ABORTED:
+                    case ConcertErrMsg.SendAborted:
                         PluginContext.Log.Info(Resources.SendAborted);
                         throw new PaymentActionFailedException(Resources.SendAborted);
-                    case ConcertErrMsg.ERR_RECEIVE_FAILED:
+                    case ConcertErrMsg.ReceiveFailed:
                         PluginContext.Log.Info(Resources.ReceiveFailed);
                         throw new PaymentActionFailedException(Resources.ReceiveFailed);
-                    case ConcertErrMsg.ERR_TIMEOUT:
+                    case ConcertErrMsg.TimeoutError:
                         PluginContext.Log.Info(Resources.TimeoutError);
                         throw new PaymentActionFailedException(Resources.TimeoutError);
                     default:
@@ -266,7 +266,7 @@ namespace Resto.Front.Api.GlobalPayPlugin
 
                 // A failed stop is only logged and does not fail the report.
                 var ret2 = ConcertStop_();
-                if (ret2 == ConcertErrMsg.CONCERT_OK)
+                if (ret2 == ConcertErrMsg.None)
                 {
                     PluginContext.Log.Info("Close COM OK");
                 }
