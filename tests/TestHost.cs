@@ -195,7 +195,6 @@ namespace Tests
         public void Dispose()
         {
             Plugin.Dispose();
-            Settings.Default.Reload();
         }
     }
 }
