@@ -237,6 +237,22 @@ static void end_of_day(void)
 	batch_count = 0;
 }
 
+enum Request { Payment, EndOfDay, Report, Ticket, Reversal };
+
+/* The text field names the request; anything else is a sale or refund. */
+static enum Request request_kind(const char *text)
+{
+	if (strcmp(text, "EOD") == 0)
+		return EndOfDay;
+	if (strcmp(text, "REPORT") == 0)
+		return Report;
+	if (strcmp(text, "TICKET") == 0)
+		return Ticket;
+	if (strncmp(text, "REV", 3) == 0)
+		return Reversal;
+	return Payment;
+}
+
 static Txn *find_open(unsigned number)
 {
 	for (int i = 0; i < batch_count; i++)
@@ -261,27 +277,27 @@ unsigned ConcertTransaction(SerialPortSend *request, SerialPortReceive *reply, u
 	}
 
 	long amount = atol(amount_field);
-	int is_payment = strcmp(text, "EOD") != 0 && strcmp(text, "REPORT") != 0 && strcmp(text, "TICKET") != 0 && strncmp(text, "REV", 3) != 0;
+	enum Request kind = request_kind(text);
 	char response = '0';
 	Txn *reversed = NULL;
-	if (is_payment) {
+	if (kind == Payment) {
 		switch (amount % 100) {
 		case 6: response = '6'; break;
 		case 7: response = '7'; break;
 		case 9: response = '9'; break;
 		}
-	} else if (strncmp(text, "REV", 3) == 0) {
+	} else if (kind == Reversal) {
 		reversed = find_open((unsigned)strtoul(text + 3, NULL, 10));
 		if (!reversed)
 			response = '7';
-	} else if (strcmp(text, "TICKET") == 0 && !last_present) {
+	} else if (kind == Ticket && !last_present) {
 		response = '7';
 	}
 
 	running = 1;
 	cancelled = 0;
 	int fd = broadcast_open();
-	const char *codes[STEPS] = { "A0", "A1", is_payment ? "A9" : "AD", response == '0' ? "A2" : "A3" };
+	const char *codes[STEPS] = { "A0", "A1", kind == Payment ? "A9" : "AD", response == '0' ? "A2" : "A3" };
 	unsigned status = None;
 	for (int step = 0; step < STEPS; step++) {
 		broadcast(fd, codes[step]);
@@ -308,14 +324,14 @@ unsigned ConcertTransaction(SerialPortSend *request, SerialPortReceive *reply, u
 	reply->paymentMode = request->paymentMode;
 	reply->responseCode = response;
 
-	if (strcmp(text, "EOD") == 0) {
+	if (kind == EndOfDay) {
 		end_of_day();
-	} else if (strcmp(text, "REPORT") == 0) {
+	} else if (kind == Report) {
 		report(reply->nonConcertData);
-	} else if (strcmp(text, "TICKET") == 0) {
+	} else if (kind == Ticket) {
 		if (last_present)
 			ticket(reply->nonConcertData);
-	} else if (strncmp(text, "REV", 3) == 0) {
+	} else if (kind == Reversal) {
 		snprintf(reply->nonConcertData, sizeof reply->nonConcertData, "%s %s", reversed ? "REV_DONE" : "REV_FAILED", text + 3);
 		if (reversed) {
 			reversed->reversed = 1;
