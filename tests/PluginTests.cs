@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.GlobalPayPlugin;
 using Resto.Front.Api.GlobalPayPlugin.Properties;
@@ -50,6 +51,12 @@ namespace Tests
             Assert.Equal(Right(slip, "AUTH").Replace("CODE:", ""), auth.authCode);
             Assert.Equal("1111", auth.lastFour);
             Assert.Contains(slip.Doc.Elements("pair"), p => (string)p.Attribute("left") == "4111********1111");
+
+            // Approved with no slip: the payment stands, with nothing to print.
+            Printer.Slips.Clear();
+            Pay(10.08m, NewOrder());
+            Assert.Empty(Printer.Slips);
+            Assert.Equal("", Context.RollbackData);
         }
 
         [Fact]
@@ -101,6 +108,7 @@ namespace Tests
             var error = Assert.Throws<PaymentActionFailedException>(() =>
                 Processor.EmergencyCancelPayment(20.00m, order.Id, Guid.NewGuid(), Guid.NewGuid(), null, null, Printer, View, Context));
             Assert.Equal("Reverse failed", error.Message);
+            Pay(1.00m, order);
         }
 
         [Fact]
@@ -138,6 +146,25 @@ namespace Tests
                 Assert.Contains("CONNECTING", View.Progress);
                 Assert.Contains("PLEASE WAIT", View.Progress);
             }
+
+            // The terminal closing its side closes the listener's side too; a reset is only logged.
+            using (var terminal = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                terminal.Connect(IPAddress.Loopback, Port);
+                terminal.Shutdown(SocketShutdown.Send);
+                terminal.ReceiveTimeout = 5000;
+                Assert.Equal(0, terminal.Receive(new byte[1]));
+            }
+            using (var terminal = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                terminal.Connect(IPAddress.Loopback, Port);
+                Thread.Sleep(200);
+                terminal.LingerState = new LingerOption(true, 0);
+            }
+            bool logged = false;
+            for (int i = 0; i < 100 && !logged; i++, Thread.Sleep(50))
+                lock (Log.Lines) logged = Log.Lines.Any(l => l.Contains("Connection reset"));
+            Assert.True(logged);
         }
 
         [Fact]
@@ -150,6 +177,8 @@ namespace Tests
             Settings.Default["Timeout"] = 0;
             Assert.Equal("Timeout error", Assert.Throws<PaymentActionFailedException>(() => Pay(10.00m, order)).Message);
             Assert.Equal("Timeout error", Assert.Throws<PaymentActionFailedException>(() => PressEndOfDay()).Message);
+            Settings.Default["Timeout"] = 240;
+            PressEndOfDay();
 
             Settings.Default["ComPort"] = 0;
             Assert.Equal("CANNOT OPEN PORT", Assert.Throws<PaymentActionFailedException>(() => Pay(10.00m, order)).Message);

@@ -230,8 +230,8 @@ namespace Resto.Front.Api.GlobalPayPlugin
                         throw new PaymentActionFailedException("UNKNOWN ERROR");
                 }
 
-                // The port is closed only on the success path. A throw above skips ConcertStop_
-                // and goes straight to the catch.
+                // A throw above skips ConcertStop_ and goes straight to the catch, which closes the
+                // port.
                 COMConcertLibrary.ConcertErrMsg retStop = COMConcertLibrary.ConcertStop_();
                 if (retStop == COMConcertLibrary.ConcertErrMsg.None)
                 {
@@ -246,6 +246,7 @@ namespace Resto.Front.Api.GlobalPayPlugin
             catch (Exception oEx)
             {
                 PluginContext.Log.Error(oEx.Message);
+                COMConcertLibrary.ConcertStop_();
                 return false;
             }
             finally
@@ -598,6 +599,8 @@ namespace Resto.Front.Api.GlobalPayPlugin
             catch (Exception oEx)
             {
                 PluginContext.Log.Info(oEx.ToString());
+                // A failure after the port was opened must still close it for the next payment.
+                COMConcertLibrary.ConcertStop_();
                 throw;
             }
             finally
@@ -665,14 +668,14 @@ namespace Resto.Front.Api.GlobalPayPlugin
             CREDIT_CARD_RECEIPT receiptxml;
             try
             { 
-                // Unlike the reversal slip, an empty or malformed reply throws here. That makes
-                // PayOrRefund fail after the terminal has already approved.
+                // As with the reversal slip, an empty or malformed reply is only logged: the
+                // terminal has already approved, so the payment stands with no slip printed.
                 receiptxml = (CREDIT_CARD_RECEIPT)serializer.Deserialize(new StringReader(receipt)); 
             }
             catch (Exception oEx)
             {
                 PluginContext.Log.Error(oEx.Message);
-                throw;
+                receiptxml = new CREDIT_CARD_RECEIPT { RECEIPT = new List<RECEIPT>() };
             }
 
             string transaction_number = "";

@@ -100,8 +100,9 @@ namespace Resto.Front.Api.GlobalPayPlugin
             }
 
             subscriptions.Push(PluginContext.Integration.AddButton("Global Pay - End of day", (v, rp) => PrintReport(rp, v)));
-            // Runs on a pool task. A non-numeric LocalPort throws there, not in the constructor.
-            Task.Run(() => ListenBroadCast(Settings.Default.LocalPort));
+            // Runs on a pool task. A non-numeric LocalPort or a failed bind throws there, not in the
+            // constructor, and is logged.
+            Task.Run(() => ListenBroadCast(Settings.Default.LocalPort)).ContinueWith(t => PluginContext.Log.Error(t.Exception.ToString()), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         private void PrintReport(IReceiptPrinter rp, IViewManager vm)
@@ -143,7 +144,7 @@ namespace Resto.Front.Api.GlobalPayPlugin
                 PluginContext.Log.Info($"Request:{getBytes(sendSdt).Select(a => ((char)a).ToString()).Aggregate((a, b) => a = a + b)}");
 
 
-                string logpath = string.IsNullOrEmpty(Resto.Front.Api.GlobalPayPlugin.Properties.Settings.Default.LogPath) ? @"%appdata%\iiko\CashServer\Logs" : Resto.Front.Api.GlobalPayPlugin.Properties.Settings.Default.LogPath;
+                string logpath = string.IsNullOrEmpty(Resto.Front.Api.GlobalPayPlugin.Properties.Settings.Default.LogPath) ? Environment.ExpandEnvironmentVariables(@"%appdata%\iiko\CashServer\Logs") : Resto.Front.Api.GlobalPayPlugin.Properties.Settings.Default.LogPath;
                 int enableLogs = Resto.Front.Api.GlobalPayPlugin.Properties.Settings.Default.EnableLogs ? 1 : 0;
                 ConcertLog_SetPath_(logpath);
                 ConcertLog_((uint)enableLogs);
@@ -279,9 +280,10 @@ namespace Resto.Front.Api.GlobalPayPlugin
             }
             catch (Exception e)
             {
-                // Rethrown so the caller sees the failure. The finally block still clears the
-                // progress bar.
+                // The port is closed and the failure rethrown so the caller sees it. The finally
+                // block still clears the progress bar.
                 PluginContext.Log.Error(e.ToString());
+                ConcertStop_();
                 throw;
             }
             finally
@@ -340,8 +342,8 @@ namespace Resto.Front.Api.GlobalPayPlugin
                 {
                     Socket client = listener.AcceptSocket();
                     PluginContext.Log.Info("Connection accepted.");
-                    // Each connection gets its own thread, which runs until the socket reports it
-                    // is no longer connected.
+                    // Each connection gets its own thread, which runs until the terminal closes or
+                    // resets its side.
                     Thread clientThread = new Thread(() =>
                     {
                         while (client.Connected)
@@ -349,7 +351,17 @@ namespace Resto.Front.Api.GlobalPayPlugin
                             // Read from the client stream
                             Byte[] buffer = new Byte[1000];
                             // Blocks until data arrives. At most 1000 bytes are taken per read.
-                            int readOutNo = client.Receive(buffer);
+                            int readOutNo;
+                            try
+                            {
+                                readOutNo = client.Receive(buffer);
+                            }
+                            catch (SocketException e)
+                            {
+                                // A reset connection ends this thread only, not the host process.
+                                PluginContext.Log.Error(e.ToString());
+                                readOutNo = 0;
+                            }
 
                             string dataToSave = "";
                             for (int i = 0; i < readOutNo; i++)
@@ -361,7 +373,9 @@ namespace Resto.Front.Api.GlobalPayPlugin
                             if (!string.IsNullOrEmpty(dataToSave))
                             {
                                 PluginContext.Log.Info(dataToSave);
-                                if (vm != null)
+                                // Read once, as PrintReport's finally block may clear it meanwhile.
+                                IViewManager view = vm;
+                                if (view != null)
                                 {
                                     // Non-greedy, so only the first CODE value is used. Example:
                                     // CODE="A4" shows "INSERT CARD".
@@ -371,15 +385,16 @@ namespace Resto.Front.Api.GlobalPayPlugin
                                         string res = regex.Match(dataToSave).Groups[1].Value;
                                         PluginContext.Log.Info(res);
                                         PluginContext.Log.Info(messages.ContainsKey(res) ? messages[res] : dataToSave);
-                                        vm.ChangeProgressBarMessage(messages.ContainsKey(res) ? messages[res] : dataToSave);
+                                        view.ChangeProgressBarMessage(messages.ContainsKey(res) ? messages[res] : dataToSave);
                                     }
                                 }
                             }
                             else
                             {
-                                // Backs off when a read returned nothing, so the loop does not
-                                // spin.
-                                Thread.Sleep(100);
+                                // A read returns nothing only once the terminal closed or reset
+                                // its side, so the socket is closed and the thread ends.
+                                client.Close();
+                                break;
                             }
                         }
                     });

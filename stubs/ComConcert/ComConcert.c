@@ -5,7 +5,8 @@
  * object named ComConcert.dll, which .NET on Linux loads as it is from the app's folder.
  *
  * Sale or refund outcome, by the amount's last two minor-unit digits: 06 cancelled at the terminal,
- * 07 declined, 09 only received; any other is approved. From 100.00 up the card asks for a signature.
+ * 07 declined, 09 only received; any other is approved, and 08 then answers its TICKET with no slip.
+ * From 100.00 up the card asks for a signature. As with a serial port, one session at a time.
  */
 #include <arpa/inet.h>
 #include <netinet/in.h>
@@ -83,7 +84,7 @@ unsigned ConcertStart(unsigned port, unsigned baudrate, unsigned dataBits, unsig
 	static const unsigned bauds[] = { 110, 300, 600, 1200, 2400, 4800, 9600, 19200, 38400, 57600, 115200, 128000, 256000 };
 	if (!in_list(baudrate, bauds, 13) || dataBits < 5 || dataBits > 8 || parity > 4 || stopBits > 2 || flowControl > 2)
 		return WrongParameter;
-	if (port == 0)
+	if (port == 0 || session_open)
 		return CannotOpenPort;
 	session_open = 1;
 	return None;
@@ -329,7 +330,7 @@ unsigned ConcertTransaction(SerialPortSend *request, SerialPortReceive *reply, u
 	} else if (kind == Report) {
 		report(reply->nonConcertData);
 	} else if (kind == Ticket) {
-		if (last_present)
+		if (last_present && last.amount % 100 != 8)
 			ticket(reply->nonConcertData);
 	} else if (kind == Reversal) {
 		snprintf(reply->nonConcertData, sizeof reply->nonConcertData, "%s %s", reversed ? "REV_DONE" : "REV_FAILED", text + 3);
