@@ -96,7 +96,7 @@ namespace Resto.Front.Api.GlobalPayPlugin
                 uint timeout = 240000; //inakshe nie zdazy zrobic
 
                 COMConcertLibrary.LoadLibrary("ComConcert.dll");
-                COMConcertLibrary.ConcertErrMsg retStart = COMConcertLibrary.ConcertStart_((uint)Resto.Front.Api.GlobalPayPlugin.Properties.Settings.Default.ComPort, 9600, 7, 2, 0, 1);
+                COMConcertLibrary.ConcertErrMsg retStart = COMConcertLibrary.ConcertStart_((uint)Resto.Front.Api.GlobalPayPlugin.Properties.Settings.Default.ComPort, COMConcertLibrary.SERIAL_BAUD_9600, COMConcertLibrary.SERIAL_DATABITS_7, COMConcertLibrary.SERIAL_PARITY_EVEN, COMConcertLibrary.SERIAL_STOPBITS_1, COMConcertLibrary.SERIAL_FLOWCONTROL_HARDWARE);
                 switch (retStart)
                 {
                     case COMConcertLibrary.ConcertErrMsg.None:
@@ -116,10 +116,10 @@ namespace Resto.Front.Api.GlobalPayPlugin
             
                 int eposNumber = 1;
                 bool needResponse = true;
-                byte paymentMode = 0x00;
+                byte paymentMode = COMConcertLibrary.PAYMENT_MODE_EFT_HANDLING;
 
                 PluginContext.Log.Info("Reversal");
-                Byte paymentType = 0x31;
+                Byte paymentType = COMConcertLibrary.PAYMENT_TYPE_REFUND;
                 bool immediate_answer = false;
                 bool force_online = false;
                 PluginContext.Log.InfoFormat("REV{0}", txn);
@@ -434,7 +434,7 @@ namespace Resto.Front.Api.GlobalPayPlugin
                 // 90 becomes 90000.
                 uint timeout = (uint)Resto.Front.Api.GlobalPayPlugin.Properties.Settings.Default.Timeout * 1000;
                 COMConcertLibrary.LoadLibrary("ComConcert.dll");
-                COMConcertLibrary.ConcertErrMsg retStart = COMConcertLibrary.ConcertStart_((uint)Resto.Front.Api.GlobalPayPlugin.Properties.Settings.Default.ComPort, 9600, 7, 2, 0, 1);
+                COMConcertLibrary.ConcertErrMsg retStart = COMConcertLibrary.ConcertStart_((uint)Resto.Front.Api.GlobalPayPlugin.Properties.Settings.Default.ComPort, COMConcertLibrary.SERIAL_BAUD_9600, COMConcertLibrary.SERIAL_DATABITS_7, COMConcertLibrary.SERIAL_PARITY_EVEN, COMConcertLibrary.SERIAL_STOPBITS_1, COMConcertLibrary.SERIAL_FLOWCONTROL_HARDWARE);
                 switch (retStart)
                 {
                     case COMConcertLibrary.ConcertErrMsg.None:
@@ -453,7 +453,7 @@ namespace Resto.Front.Api.GlobalPayPlugin
 
                 int eposNumber = Resto.Front.Api.GlobalPayPlugin.Properties.Settings.Default.EposNumber;
                 bool needResponse = true;
-                byte paymentMode = 0x00;
+                byte paymentMode = COMConcertLibrary.PAYMENT_MODE_EFT_HANDLING;
                 
 
                 byte paymentType;
@@ -462,12 +462,12 @@ namespace Resto.Front.Api.GlobalPayPlugin
                 if (refund)
                 {
                     PluginContext.Log.Info("REFUND");
-                    paymentType = 0x31;
+                    paymentType = COMConcertLibrary.PAYMENT_TYPE_REFUND;
                 }
                 else
                 {
                     PluginContext.Log.Info("PAY");
-                    paymentType = 0x30;
+                    paymentType = COMConcertLibrary.PAYMENT_TYPE_SALE;
                 }
 
                 // On the sale and refund request the text field carries this fixed value. On

@@ -113,7 +113,7 @@ namespace Resto.Front.Api.GlobalPayPlugin
                 // Any result below other than None throws, so nothing later runs without an
                 // open port.
                 LoadLibrary("ComConcert.dll");
-                COMConcertLibrary.ConcertErrMsg ret = ConcertStart_((UInt32)Properties.Settings.Default.ComPort, 9600, 7, 2, SERIAL_PARITY_NONE, SERIAL_STOPBITS_1);
+                COMConcertLibrary.ConcertErrMsg ret = ConcertStart_((UInt32)Properties.Settings.Default.ComPort, SERIAL_BAUD_9600, SERIAL_DATABITS_7, SERIAL_PARITY_EVEN, SERIAL_STOPBITS_1, SERIAL_FLOWCONTROL_NONE);
                 switch (ret)
                 {
                     case ConcertErrMsg.None:
@@ -132,14 +132,14 @@ namespace Resto.Front.Api.GlobalPayPlugin
 
                 SerialPortSend sendSdt;
                 int eposNumber = Resto.Front.Api.GlobalPayPlugin.Properties.Settings.Default.EposNumber;
-                bool Branch = true;
-                byte RetailerNumber = 0;
+                bool needResponse = true;
+                byte paymentMode = PAYMENT_MODE_EFT_HANDLING;
                 PluginContext.Log.Info("End of day");
-                byte Function = 0x30;
-                bool Return = false;
-                bool Settle = false;
-                // End-of-day request with function 0x30 and the configured currency.
-                sendSdt = new SerialPortSend(eposNumber, 0x00, Branch, RetailerNumber, Function, Properties.Settings.Default.Currency, "EOD", Return, Settle);
+                byte paymentType = PAYMENT_TYPE_SALE;
+                bool immediateAnswer = false;
+                bool forceOnline = false;
+                // End-of-day request with the sale payment type and the configured currency.
+                sendSdt = new SerialPortSend(eposNumber, 0x00, needResponse, paymentMode, paymentType, Properties.Settings.Default.Currency, "EOD", immediateAnswer, forceOnline);
                 // Logs the marshalled request bytes, each shown as a character.
                 PluginContext.Log.Info($"Request:{getBytes(sendSdt).Select(a => ((char)a).ToString()).Aggregate((a, b) => a = a + b)}");
 
@@ -193,7 +193,7 @@ namespace Resto.Front.Api.GlobalPayPlugin
                 // A fresh receive struct keeps end-of-day data from being read as the report.
                 receiveSdt = new SerialPortReceive();
                 // The report request, with currency 0. Its nonConcertData carries the receipt XML.
-                sendSdt = new SerialPortSend(eposNumber, 0x00, Branch, RetailerNumber, Function, 0, "REPORT", Return, Settle);
+                sendSdt = new SerialPortSend(eposNumber, 0x00, needResponse, paymentMode, paymentType, 0, "REPORT", immediateAnswer, forceOnline);
                 ret = ConcertTransaction_(ref sendSdt, ref receiveSdt, timeout);
 
                 switch (ret)
