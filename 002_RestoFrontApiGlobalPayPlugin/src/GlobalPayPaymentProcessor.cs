@@ -201,7 +201,7 @@ namespace Resto.Front.Api.GlobalPayPlugin
 
                 COMConcertLibrary.ConcertErrMsg retTransaction = COMConcertLibrary.ConcertTransaction_(ref dataSend, ref dataReceive, timeout);
                 // Print receipt
-                PrintReciept(printer, dataReceive);
+                PrintReceipt(printer, dataReceive);
                 switch (retTransaction)
                 {
                     case COMConcertLibrary.ConcertErrMsg.None:
@@ -264,7 +264,7 @@ namespace Resto.Front.Api.GlobalPayPlugin
         /// SIGNATURE VERIFIED. An empty reply prints nothing and returns false. Any failure is
         /// logged and also returns false. The caller ignores the result.
         /// </summary>
-        static Boolean PrintReciept(IReceiptPrinter printer, COMConcertLibrary.SerialPortReceive dataReceive)
+        static Boolean PrintReceipt(IReceiptPrinter printer, COMConcertLibrary.SerialPortReceive dataReceive)
         {
             try
             {
@@ -473,7 +473,7 @@ namespace Resto.Front.Api.GlobalPayPlugin
                 // On the sale and refund request the text field carries this fixed value. On
                 // reversal it carries "REV" plus the transaction number, and on the slip request
                 // it carries "TICKET".
-                string local_port = "123456789";
+                string privateData = "123456789";
                 bool immediate_answer = false;
                 bool force_online = false;
 
@@ -483,7 +483,7 @@ namespace Resto.Front.Api.GlobalPayPlugin
                                             paymentMode,
                                             paymentType,
                                             currency_code,
-                                            local_port,
+                                            privateData,
                                             immediate_answer,
                                             force_online);
 
@@ -492,8 +492,8 @@ namespace Resto.Front.Api.GlobalPayPlugin
                 COMConcertLibrary.ConcertLog_SetPath_(log);
                 COMConcertLibrary.ConcertLog_(nLog_level);
 
-                string TCP_local_port = Resto.Front.Api.GlobalPayPlugin.Properties.Settings.Default.LocalPort;
-                COMConcertLibrary.ConcertBroadCastMode_(1, TCP_local_port);
+                string local_port = Resto.Front.Api.GlobalPayPlugin.Properties.Settings.Default.LocalPort;
+                COMConcertLibrary.ConcertBroadCastMode_(1, local_port);
 
                 TerminalPlugin.SetProgressBar(vm);
                 COMConcertLibrary.SerialPortReceive dataReceive = new COMConcertLibrary.SerialPortReceive();
