@@ -49,12 +49,11 @@ namespace Resto.Front.Api.GlobalPayPlugin
             // above int.MaxValue.
             int amount = decimal.ToInt32(sum * 100);
             int currencycode = Resto.Front.Api.GlobalPayPlugin.Properties.Settings.Default.Currency;
-            IReceiptPrinter receiptprinter = printer;
             DateTime orderdate = order == null ? DateTime.Now : order.OpenTime;
             string ordertable = order?.Tables.FirstOrDefault()?.Number.ToString() ?? "1";
 
             bool receipt_signature_verification;
-            string result = PayOrRefund(order_number, amount, currencycode, receiptprinter, orderdate, ordertable, viewManager,  false, out receipt_signature_verification, context);
+            string result = PayOrRefund(order_number, amount, currencycode, printer, orderdate, ordertable, viewManager,  false, out receipt_signature_verification, context);
 
             PluginContext.Log.InfoFormat("TXN:{0}", result);
             // The rollback data must be set before the signature prompt. EmergencyCancelPayment
@@ -395,12 +394,11 @@ namespace Resto.Front.Api.GlobalPayPlugin
             int order_number = order == null ? 1 : order.Number;
             int amount = decimal.ToInt32(sum * 100);
             int currencycode = Resto.Front.Api.GlobalPayPlugin.Properties.Settings.Default.Currency;
-            IReceiptPrinter receiptprinter = printer;
             DateTime orderdate = order == null ? DateTime.Now : order.OpenTime;
             string ordertable = order?.Tables.FirstOrDefault()?.Number.ToString() ?? "1";
             bool receipt_signature_verification;
 
-            string result = PayOrRefund(order_number, amount, currencycode, receiptprinter, orderdate, ordertable, viewManager, true ,out receipt_signature_verification, context);
+            string result = PayOrRefund(order_number, amount, currencycode, printer, orderdate, ordertable, viewManager, true ,out receipt_signature_verification, context);
 
             // viewManager is checked here but not in Pay. Without a view manager, the signature
             // prompt and reversal are skipped.

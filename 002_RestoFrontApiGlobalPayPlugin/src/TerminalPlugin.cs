@@ -31,7 +31,6 @@ namespace Resto.Front.Api.GlobalPayPlugin
         /// payment system.
         /// </summary>
         private readonly Stack<IDisposable> subscriptions;
-        private static TcpClient client = null;
         private static TcpListener listener = null;
         /// <summary>
         /// Non-null only while PrintReport runs. Every connection thread reads this one shared
