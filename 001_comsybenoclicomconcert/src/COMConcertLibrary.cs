@@ -203,11 +203,11 @@ namespace com.sybeno.cli.comconcert
 				// Flags are sent as the ASCII characters '1' and '0', not as the numbers 1 and 0.
 				if (needResponse == true)
 				{
-					this.needResponse = (byte)'1';
+					this.needResponse = RESPONSE_DATA_PRESENT;
 				}
 				else
 				{
-					this.needResponse = (byte)'0';
+					this.needResponse = RESPONSE_DATA_NOT_PRESENT;
 				}
 
 				// Payment mode and type are copied as given; callers pass the PAYMENT_ constants,
@@ -223,20 +223,20 @@ namespace com.sybeno.cli.comconcert
 
 				if (immediateAnswer == true)
 				{
-					this.immediateAnswer = (byte)'1';
+					this.immediateAnswer = IMMEDIATE_ANSWER;
 				}
 				else
 				{
-					this.immediateAnswer = (byte)'0';
+					this.immediateAnswer = RESPONSE_END_TRANSACTION;
 				}
 
 				if (forceOnline == true)
 				{
-					this.forceOnline = (byte)'1';
+					this.forceOnline = FORCE_ONLINE;
 				}
 				else
 				{
-					this.forceOnline = (byte)'0';
+					this.forceOnline = EFT_DECIDE_AUTH;
 				}
 			}
 		}
